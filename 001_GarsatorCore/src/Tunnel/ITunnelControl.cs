@@ -1,5 +1,3 @@
-using Garsator.Core.Config;
-
 namespace Garsator.Core.Tunnel;
 
 /// <summary>

@@ -102,7 +102,7 @@ public sealed class TunnelPipeClient : IAsyncDisposable
             var line = new MemoryStream();
             while (await PipeProtocol.ReadAsync(stream, buffer, line, stop.Token).ConfigureAwait(false) is { } message)
             {
-                switch (TunnelState.Str(message, "evt"))
+                switch (TunnelState.Str(message, "event"))
                 {
                     // State events carry no id and are never matched to a pending command.
                     case "state":

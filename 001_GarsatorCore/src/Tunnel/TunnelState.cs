@@ -117,6 +117,10 @@ public sealed record TunnelState(
             offline, blamed);
     }
 
+    /// <summary>The state a pipe state event carries; an unreadable one reads as disconnected.</summary>
+    public static TunnelState From(JsonObject stateEvent)
+        => (stateEvent["state"] is { } state ? FromJson(state) : null) ?? Disconnected;
+
     /// <summary>
     /// Only a JSON string is returned; a number or object under the key reads as null, as does a
     /// missing key.
