@@ -288,7 +288,7 @@ internal sealed partial class AmneziaWgDriver : ITunnelDriver
             return AmneziaWgConfig.ParseStats(Exchange("get=1\n\n", cancel.Token).GetAwaiter().GetResult());
         }
         catch (Exception e)
-            when (e is IOException or TimeoutException or OperationCanceledException or UnauthorizedAccessException)
+            when (e is IOException or System.TimeoutException or OperationCanceledException or UnauthorizedAccessException)
         { return null; } // not up yet, or gone
     }
 
@@ -308,7 +308,7 @@ internal sealed partial class AmneziaWgDriver : ITunnelDriver
             var errno = lines.FirstOrDefault(l => l.StartsWith("errno=", StringComparison.Ordinal))?[6..];
             return errno == "0" ? null : "errno " + (errno ?? "missing");
         }
-        catch (Exception e) when (e is IOException or TimeoutException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or System.TimeoutException or UnauthorizedAccessException)
         { return e.GetType().Name; }
         catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
         { return "no answer in 5 s"; } // the deadline, not the caller's cancel

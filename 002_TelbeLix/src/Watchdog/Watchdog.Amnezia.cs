@@ -76,7 +76,7 @@ internal sealed class AmneziaWgWatchdogDriver(
         }
     }
 
-    public (ulong Rx, ulong Tx)? Traffic
+    public (ulong Received, ulong Sent)? Traffic
     {
         get
         {
@@ -97,11 +97,11 @@ internal sealed class AmneziaWgWatchdogDriver(
                 await Task.Delay(TimeSpan.FromSeconds(SelfCheckPause), cancel).ConfigureAwait(false);
             if (await Probe(SelfCheckTimeout, cancel).ConfigureAwait(false))
             {
-                RecordProbe(ProbeResult.Reached);
+                RecordProbe(ProbeResult.Ok);
                 return true;
             }
         }
-        RecordProbe(ProbeResult.Fault);
+        RecordProbe(ProbeResult.Failed);
         return false;
     }
 
@@ -117,8 +117,8 @@ internal sealed class AmneziaWgWatchdogDriver(
         {
             var result = await WorkerApi.Ping(api.ThroughTunnel(), api.PingUrl(node), ProbeTimeout, cancel).ConfigureAwait(false);
             verdict = RecordProbe(result);
-            // A lost verdict from the probe is returned at once; the counters are not read.
-            if (verdict.Kind == HealthKind.Lost)
+            // A dead verdict from the probe is returned at once; the counters are not read.
+            if (verdict.Kind == HealthKind.Dead)
                 return verdict;
         }
 
@@ -204,7 +204,7 @@ internal sealed class AmneziaWgWatchdogDriver(
             {
                 // A successful probe is recorded so the health state sees the new tunnel as
                 // reached.
-                RecordProbe(ProbeResult.Reached);
+                RecordProbe(ProbeResult.Ok);
                 return true;
             }
         }
