@@ -13,6 +13,47 @@ using Windows.UI.Notifications;
 
 namespace Garsator.App;
 
+// The shell's own facts: its log, its version and build, and its command line.
+internal static class Shell
+{
+	private static readonly object logGate = new();
+
+	// The user's own GARSATOR folder, beside the WebView2 profile and the settings.
+	public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GARSATOR");
+
+	public static Version AppVersion { get; } = typeof(Shell).Assembly.GetName().Version ?? new Version(0, 0, 0);
+
+#if DEBUG
+	public const string Build = "debug";
+#else
+	public const string Build = "release";
+#endif
+
+	// Started with --dev: the development mode, the one that reads policies and URLs from outside.
+	public static bool Dev { get; } = Environment.GetCommandLineArgs().Contains("--dev");
+
+	// The value after a command-line switch; null when the switch or its value is missing.
+	public static string? Arg(string name)
+	{
+		var args = Environment.GetCommandLineArgs();
+		var at = Array.IndexOf(args, name);
+		return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+	}
+
+	public static void Log(string line)
+	{
+		lock (logGate)
+		{
+			try
+			{
+				Directory.CreateDirectory(Folder);
+				File.AppendAllText(Path.Combine(Folder, "shell.log"), $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff} {line}{Environment.NewLine}");
+			}
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+		}
+	}
+}
+
 public partial class App
 {
 	private const string InstanceName = "Local\\PriviNix.GARSATOR.Window";
@@ -147,14 +188,14 @@ internal static class ConnectionAlertToast
 
 	public static void Apply(DropNotice notice)
 	{
-		if (notice == DropNotice.Show)
+		if (notice == DropNotice.Dropped)
 		{
 			Show(new ToastContentBuilder()
 				.AddText(DroppedTitle)
 				.AddText(DroppedBody),
 				false, "GARSATOR lost its connection (dropped)");
 		}
-		else if (notice == DropNotice.Withdraw)
+		else if (notice == DropNotice.Clear)
 		{
 			Withdraw();
 		}

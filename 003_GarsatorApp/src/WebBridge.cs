@@ -263,7 +263,7 @@ sealed class WebBridge
 
     void PushBackground()
     {
-        if (pageReady) Evaluate(PageCalls.OnBackground(Settings.Current.QuitOnClose, shown: false));
+        if (pageReady) Evaluate(PageCalls.OnBackground(Settings.Current.QuitOnClose, closing: false));
     }
 
     /// <summary>The window's X button: in background mode, the first time only, keep the window open and show the notice.</summary>
@@ -274,7 +274,7 @@ sealed class WebBridge
         if (!closeNotice.Hold(pageReady, Settings.Current.QuitOnClose))
             return false;
         Shell.Log("[bridge] background: first close held for the notice");
-        Evaluate(PageCalls.OnBackground(false, shown: true));
+        Evaluate(PageCalls.OnBackground(false, closing: true));
         return true;
     }
 

@@ -69,6 +69,29 @@ public sealed class ConnectionAlert
     }
 
     /// <summary>
+    /// Takes each new tunnel state: raises the alert for trouble, at most once per <see cref="Quiet"/>
+    /// since the last one went out (restarts included), and takes it back once the trouble clears.
+    /// </summary>
+    /// <param name="open">Whether the window is open, handed to post.</param>
+    /// <param name="now">The time, in seconds.</param>
+    public void Next(TunnelState? state, bool open, double now)
+    {
+        var kind = Trouble(state);
+        if (kind is null)
+        {
+            if (raised is null) return;
+            raised = null;
+            TakeBack();
+            return;
+        }
+        raised = kind;
+        if (lastPostAt() is { } last && now - last < Quiet) return;
+        post(kind.Value, open);
+        showing = true;
+        posted(now);
+    }
+
+    /// <summary>
     /// Withdraw runs only while a banner is showing, so repeated clears after the trouble has gone
     /// do not call it twice.
     /// </summary>
