@@ -222,7 +222,7 @@ internal sealed class TunnelController : IHostedService, ITunnelControl
 
     private void Set(TunnelState next)
     {
-        state = next;
+        lock (gate) state = next;
         Changed?.Invoke(next);
     }
 }

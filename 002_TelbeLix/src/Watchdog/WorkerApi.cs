@@ -18,8 +18,6 @@ internal sealed class WorkerApi(FailoverConfig config, Func<string?> network) : 
     /// <summary>The connect id the next request carries: the connection's own, then each one the API mints.</summary>
     private string connectId = config.ConnectId;
 
-    public FailoverConfig Config => config;
-
     /// <summary>A handler whose connections go the way the routes say, which is through the tunnel; fresh for each probe.</summary>
     public HttpMessageHandler ThroughTunnel() => new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.Zero, UseProxy = false };
 
