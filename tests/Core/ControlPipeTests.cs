@@ -64,4 +64,34 @@ public class ControlPipeTests
         var reply = await PipeProtocol.ReadAsync(app, new byte[256], new MemoryStream(), CancellationToken.None);
         Assert.Equal("""{"id":"x9","ok":false,"error":"unknown command"}""", reply!.ToJsonString());
     }
+
+    [Fact]
+    public async Task RequestsStatesAndLinesKeepToTheirRules()
+    {
+        var request = ConnectRequest.Parse(JsonNode.Parse($$$"""
+            {"destinationId":"d","localNetwork":true,"credentials":{"k":1},
+             "server":{"protocol":"amneziawg","address":"bad address!","name":"{{{new string('n', 150)}}}"},
+             "failover":{"apiBase":"https://api.product.example/v1"}}
+            """));
+        Assert.Equal((Garsator.Core.Credentials.VpnProtocol.AmneziaWG, null, 120, null, true),
+            (request.Protocol, request.ServerAddress, request.ServerName!.Length, request.Failover, request.LocalNetwork));
+        Assert.NotNull(ConnectRequest.Parse(JsonNode.Parse("""{"credentials":{},"server":{"protocol":"xray"},"failover":{"apiBase":"https://api.product.example/v1/"}}""")).Failover);
+        Assert.Equal("connect: server.protocol missing or unknown",
+            Assert.Throws<Garsator.Core.Credentials.CredentialsException>(() => ConnectRequest.Parse(JsonNode.Parse("""{"credentials":{},"server":{"protocol":"ipsec"}}"""))).Message);
+
+        var failing = new TunnelState(TunnelStatus.Disconnected, "d", "gone", "1.2.3.4:5", "XRAY", "stuck", 3, true, true, true);
+        Assert.Equal("""{"status":"disconnected","destinationId":"d","error":"gone"}""", failing.ToPage().ToJsonString());
+        var up = failing with { Status = TunnelStatus.Connected };
+        Assert.Equal(up, TunnelState.FromJson(up.ToJson()));
+        Assert.Null(TunnelState.FromJson(JsonNode.Parse("""{"status":"Connected"}""")!));
+        Assert.Equal(TunnelState.Disconnected, TunnelState.From(new JsonObject { ["event"] = "state", ["state"] = "junk" }));
+
+        var endless = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(new string('x', PipeProtocol.MaxLine + 10)));
+        await Assert.ThrowsAsync<InvalidDataException>(() => PipeProtocol.ReadAsync(endless, new byte[4096], new MemoryStream(), default));
+        var lines = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("not json\n{\"a\":1}\n{\"cut"));
+        var buffer = new MemoryStream();
+        Assert.Equal("{}", (await PipeProtocol.ReadAsync(lines, new byte[8], buffer, default))!.ToJsonString());
+        Assert.Equal("""{"a":1}""", (await PipeProtocol.ReadAsync(lines, new byte[8], buffer, default))!.ToJsonString());
+        Assert.Null(await PipeProtocol.ReadAsync(lines, new byte[8], buffer, default));
+    }
 }
