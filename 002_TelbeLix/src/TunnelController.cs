@@ -67,7 +67,8 @@ internal sealed class TunnelController : IHostedService, ITunnelControl
             Set(new TunnelState(TunnelStatus.Connecting, request.DestinationId, Protocol: protocol));
             string node;
             try { node = await driver.StartAsync(request, cancel).ConfigureAwait(false); }
-            catch (Exception e) when (e is TunnelException or CredentialsException or IOException or UnauthorizedAccessException or OperationCanceledException)
+            // Whatever stopped the start is the answer the app gets, so no connect is left hanging.
+            catch (Exception e)
             {
                 Machine.Log($"[tunnel] {protocol} did not start: {e.Message}");
                 await StopQuietly(driver).ConfigureAwait(false);
