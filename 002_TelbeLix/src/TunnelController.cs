@@ -163,8 +163,10 @@ internal sealed class TunnelController : IHostedService, ITunnelControl
         var worker = new WorkerApi(config, () => driver.Network);
         IWatchdogDriver? steer = driver switch
         {
-            ProxyDriver proxy => new ProxyWatchdogDriver(worker, proxy,
+            ProxyDriver proxy => new ProxyWatchdogDriver(worker, proxy.RestartOnNewNetworkAsync,
                 async (next, cancel) => Moved(await proxy.SwapNodeAsync(next.Credentials, cancel).ConfigureAwait(false))),
+            WireGuardDriver wireGuard => new ProxyWatchdogDriver(worker, null,
+                async (next, cancel) => Moved(await wireGuard.SwapNodeAsync(next.Credentials, cancel).ConfigureAwait(false))),
             AmneziaWgDriver amnezia => new AmneziaWgWatchdogDriver(worker, async (next, cancel) =>
             {
                 await amnezia.SwapNodeAsync(next.Credentials, cancel).ConfigureAwait(false);

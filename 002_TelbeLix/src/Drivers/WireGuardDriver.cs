@@ -1,4 +1,5 @@
 using System.ServiceProcess;
+using System.Text.Json.Nodes;
 using Garsator.Core.Credentials;
 using Garsator.Core.Tunnel;
 using TelbeLix.Net;
@@ -24,10 +25,27 @@ internal sealed class WireGuardDriver : ITunnelDriver
 
     public async Task<string> StartAsync(ConnectRequest request, CancellationToken cancel)
     {
-        var config = WireGuardRecipe.Build(request.Credentials);
         foreach (var library in new[] { "tunnel.dll", "wintun.dll" })
             if (!File.Exists(Path.Combine(Machine.InstallFolder, library)))
                 throw new TunnelException("wireguard: not in this build (" + library + " missing)");
+        return await Launch(request.Credentials, cancel).ConfigureAwait(false);
+    }
+
+    /// <summary>A failover's node: the tunnel service started again on the new credentials; the
+    /// node it reached, as <c>address:port</c>.</summary>
+    public async Task<string> SwapNodeAsync(JsonObject credentials, CancellationToken cancel)
+    {
+        if (stopping) throw new TunnelException("wireguard: the tunnel is not up");
+        // Waits out a check in flight, so the planned stop is not taken for a death.
+        if (watch is not null) await watch.DisposeAsync().ConfigureAwait(false);
+        watch = null;
+        return await Launch(credentials, cancel).ConfigureAwait(false);
+    }
+
+    /// <summary>The credentials' wg-quick file, hosted by its own tunnel service and watched.</summary>
+    private async Task<string> Launch(JsonObject credentials, CancellationToken cancel)
+    {
+        var config = WireGuardRecipe.Build(credentials);
         await CleanUpAfterCrash().ConfigureAwait(false);
         await File.WriteAllTextAsync(ConfPath, config.ToWgQuick(), cancel).ConfigureAwait(false);
 
@@ -58,7 +76,7 @@ internal sealed class WireGuardDriver : ITunnelDriver
             Machine.Log("[wireguard] tunnel service stopped by itself");
             Died?.Invoke("wireguard: tunnel stopped");
         }, null, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2));
-        Network = HandshakeRecipes.Network(request.Credentials);
+        Network = HandshakeRecipes.Network(credentials);
         Machine.Log($"[wireguard] up: {config}");
         return config.Endpoint;
     }

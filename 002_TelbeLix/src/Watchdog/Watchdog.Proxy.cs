@@ -1,14 +1,14 @@
 namespace TelbeLix.Watchdog;
 
 using Garsator.Core.Watchdog;
-using TelbeLix.Drivers;
 
-/// What the watchdog steers with the proxy driver (Xray and Hysteria 2): health from probes
-/// through the tunnel alone (<see cref="ProbeHealth"/>), a failover by switching the engines to
-/// another node, and a restart of the engines on new sockets after a network change.
+/// What the watchdog steers with a driver watched on probes alone (<see cref="ProbeHealth"/>): the
+/// proxy driver (Xray and Hysteria 2), whose engines restart on new sockets after a network
+/// change, and WireGuard, whose tunnel follows the routes itself (no restart). A failover
+/// applies the new node through the driver's swap.
 internal sealed class ProxyWatchdogDriver(
     WorkerApi api,
-    ProxyDriver driver,
+    Func<CancellationToken, Task>? restart,
     Func<FailoverCredentials, CancellationToken, Task> apply) : IWatchdogDriver
 {
     /// Seconds a regular probe may take before it counts as failed.
@@ -24,7 +24,7 @@ internal sealed class ProxyWatchdogDriver(
 
     public bool ProbeTrusted => health.Trusted;
 
-    public bool RestartsOnNetworkChange => true;
+    public bool RestartsOnNetworkChange => restart is not null;
 
     public Task<bool> SelfCheckAsync(CancellationToken cancel) => ProbeUntilOk(cancel);
 
@@ -41,7 +41,7 @@ internal sealed class ProxyWatchdogDriver(
 
     public Task<bool> VerifyAsync(CancellationToken cancel) => ProbeUntilOk(cancel);
 
-    public Task RestartAsync(CancellationToken cancel) => driver.RestartOnNewNetworkAsync(cancel);
+    public Task RestartAsync(CancellationToken cancel) => restart?.Invoke(cancel) ?? Task.CompletedTask;
 
     /// Up to three short probes; the first answer proves the path and is recorded.
     private async Task<bool> ProbeUntilOk(CancellationToken cancel)
