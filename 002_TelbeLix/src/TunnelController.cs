@@ -184,6 +184,8 @@ internal sealed class TunnelController : IHostedService, ITunnelControl
             Disconnect = why => _ = End(dog!, ConnectionReport.Ends.GaveUp, why),
             Log = Machine.Log,
         }, request.ServerAddress, request.ServerName);
+        // Read afresh: the network may have changed while no tunnel was up.
+        path = NetConfig.PhysicalPath();
         dog.Report.Net(NetConfig.Kind(path));
         (watchdog, api) = (dog, worker);
         dog.Start();

@@ -33,7 +33,9 @@ internal sealed class Updater(Uri feed)
             File.Delete(path);
             return ("update: " + why, null);
         }
-        catch (Exception e) when (e is HttpRequestException or IOException or UnauthorizedAccessException)
+        // The client's own timeout is a cancel too: answered as a failure; the caller's cancel stays a cancel.
+        catch (Exception e) when (e is HttpRequestException or IOException or UnauthorizedAccessException
+                                  || (e is OperationCanceledException && !cancel.IsCancellationRequested))
         {
             if (path is not null) try { File.Delete(path); } catch (IOException) { }
             return ("update: " + e.Message, null);

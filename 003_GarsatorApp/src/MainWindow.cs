@@ -157,9 +157,10 @@ internal sealed class MainWindow : Window
 	private void OnTunnelState(TunnelState state)
 	{
 		bridge.OnTunnelState(state);
-		ConnectionAlertToast.Apply(drops.Next(state, Now()));
+		// The alert's take-back withdraws every notice under the shared tag, so it goes before a drop notice.
 		if (Settings.Current.ConnectionAlerts)
 			alert.Next(state, IsVisible && WindowState != WindowState.Minimized, Now());
+		ConnectionAlertToast.Apply(drops.Next(state, Now()));
 		if (reconnect.Take(state.Status) is { } protocol)
 		{
 			Shell.Log($"[update] reconnecting {protocol} after the update");

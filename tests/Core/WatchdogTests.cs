@@ -166,5 +166,6 @@ public class WatchdogTests
         Assert.Equal("::2-fe7f:ffff:ffff:ffff:ffff:ffff:ffff:ffff,fec0::-ff01:ffff:ffff:ffff:ffff:ffff:ffff:ffff,ff03::-ffff:ffff:ffff:ffff:ffff:ffff:ffff:ffff", LocalNetwork.Ipv6Blocked(true));
         Assert.StartsWith("1.0.0.0,1.0.0.2-1.1.1.0,1.1.1.2-126.255.255.255,128.0.0.0-", LocalNetwork.DnsBlocked([]));
         Assert.Equal(new NetRoute(System.Net.IPNetwork.Parse("10.0.0.0/8"), 3, System.Net.IPAddress.Any), NetRoute.FromForwardRow(0x0000000A, 0x000000FF, 3, 0x0100000A, 3));
+        Assert.Null(NetRoute.FromForwardRow(0x0501A8C0, 0x00FFFFFF, 7, 0x0101A8C0, 4)); // 192.168.1.5 under 255.255.255.0: host bits set
     }
 }

@@ -10,7 +10,13 @@ public readonly record struct NetRoute(IPNetwork Prefix, int IfIndex, IPAddress 
     {
         // The prefix length is the mask's set-bit count, so a non-contiguous mask gives the wrong
         // length. Route type 3 is taken as on-link, with no gateway.
-        try { return new NetRoute(new IPNetwork(new IPAddress(dest), (int)System.Numerics.BitOperations.PopCount(mask)), (int)ifIndex, type == 3 ? IPAddress.Any : new IPAddress(nextHop)); }
+        try
+        {
+            var network = new IPNetwork(new IPAddress(dest), (int)System.Numerics.BitOperations.PopCount(mask));
+            // The runtime clears host bits rather than refusing them: a destination with any set forms no network.
+            if (!network.BaseAddress.Equals(new IPAddress(dest))) return null;
+            return new NetRoute(network, (int)ifIndex, type == 3 ? IPAddress.Any : new IPAddress(nextHop));
+        }
         catch (ArgumentException) { return null; }
     }
 }

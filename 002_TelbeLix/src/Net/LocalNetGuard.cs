@@ -23,7 +23,8 @@ internal sealed class LocalNetGuard
             var onTunnel = routes.Where(r => r.IfIndex == tunnelIf).Select(r => r.Prefix).ToList();
             // The node's host route and the machine's own addresses stay where they are.
             List<IPAddress> spare = [.. NetConfig.OwnIPv4(), .. node is null ? [] : new[] { node }];
-            var (cover, freed) = LocalNetwork.Guard(routes, onTunnel, spare, localNetwork);
+            // The tunnel's own routes hold every exempt network; only the routes off it are guarded.
+            var (cover, freed) = LocalNetwork.Guard(routes.Where(r => r.IfIndex != tunnelIf), onTunnel, spare, localNetwork);
             List<NetRoute> wanted = [.. cover.Select(p => new NetRoute(p, tunnelIf, IPAddress.Any)), .. freed];
             foreach (var stale in added.Except(wanted).ToList())
             {
