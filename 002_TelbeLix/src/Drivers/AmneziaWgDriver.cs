@@ -363,7 +363,7 @@ internal sealed partial class AmneziaWgDriver : ITunnelDriver
     /// Stop a driver-owned service with a hard deadline, then delete it. Past the
     /// deadline only the deletion is left.
     /// </summary>
-    private static async Task StopService(string name)
+    internal static async Task StopService(string name)
     {
         try
         {

@@ -100,18 +100,7 @@ internal sealed class WireGuardDriver : ITunnelDriver
     /// <summary>A tunnel service left running, stopped and deleted, and its conf removed.</summary>
     public static async Task CleanUpAfterCrash()
     {
-        try
-        {
-            using var service = new ServiceController(ServiceName);
-            if (service.Status != ServiceControllerStatus.Stopped)
-            {
-                service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
-            }
-            await Machine.Try(Machine.System32("sc.exe"), "delete", ServiceName).ConfigureAwait(false);
-        }
-        catch (InvalidOperationException) { } // not installed
-        catch (System.ServiceProcess.TimeoutException) { Machine.Log("[wireguard] the tunnel service did not stop in 20 s"); }
+        await AmneziaWgDriver.StopService(ServiceName).ConfigureAwait(false);
         try { File.Delete(ConfPath); } catch (IOException) { }
     }
 
