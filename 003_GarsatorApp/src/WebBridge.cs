@@ -20,7 +20,7 @@ sealed class WebBridge
     readonly Func<string, bool> maySignIn;
     TunnelLink tunnel;
     readonly List<string> pending = new();
-    readonly FetchRelay fetch = new();
+    readonly FetchRelay fetch = new(devBuild: Shell.Dev);
     bool pageReady;
     readonly AuthReplyGate authGate = new();
     readonly CloseNoticeGate closeNotice = new();

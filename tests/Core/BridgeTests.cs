@@ -51,8 +51,8 @@ public class BridgeTests
         Assert.Equal(Navigation.InWindow, NavigationPolicy.Decide(new Uri("http://localhost/"), env, true));
         Assert.Equal(Navigation.External, NavigationPolicy.Decide(new Uri("https://elsewhere.example/"), env, false));
         Assert.Equal(Navigation.InWindowWithoutBridge, NavigationPolicy.Decide(new Uri($"https://{Hosts.Stripe[0]}/"), env, false));
-        Assert.True(Hosts.IsFetchAllowed("x.edge-account.example"));
-        Assert.False(Hosts.IsFetchAllowed("edge-account.example"));
+        Assert.True(Hosts.IsFetchAllowed("x.edge-account.example", false));
+        Assert.False(Hosts.IsFetchAllowed("edge-account.example", false));
         Assert.True(Hosts.MaySignIn("APP.example", env, false));
         Assert.False(Hosts.MaySignIn("localhost", env, false));
     }
@@ -61,12 +61,14 @@ public class BridgeTests
     public async Task FetchRelayCarriesTheRequestAndRefusesOtherHosts()
     {
         using var server = new LoopbackHttp(request => LoopbackHttp.Text(201, $"{request.HttpMethod} {new StreamReader(request.InputStream).ReadToEnd()}"));
-        var relay = new FetchRelay();
+        var relay = new FetchRelay(devBuild: true);
         var reply = await relay.RunAsync(new JsonObject { ["id"] = "f1", ["url"] = new Uri(server.Base, "x").ToString(), ["method"] = "post", ["body"] = "hi" });
         Assert.Equal((true, 201, "POST hi"), (reply!["ok"]!.GetValue<bool>(), reply["status"]!.GetValue<int>(), reply["body"]!.GetValue<string>()));
         var refused = await relay.RunAsync(new JsonObject { ["id"] = "f2", ["url"] = "https://elsewhere.example/" });
         Assert.Equal((false, "host not allowed"), (refused!["ok"]!.GetValue<bool>(), refused["error"]!.GetValue<string>()));
         Assert.Null(await relay.RunAsync(new JsonObject { ["url"] = "https://api.product.example/" }));
+        var release = await new FetchRelay().RunAsync(new JsonObject { ["id"] = "f3", ["url"] = server.Base.ToString() });
+        Assert.Equal("host not allowed", release!["error"]!.GetValue<string>());
     }
 
     [Fact]

@@ -56,6 +56,19 @@ public class ControlPipeTests
     }
 
     [Fact]
+    public async Task ALineWithoutAnIdLeavesTheClientReading()
+    {
+        var (service, app) = await StreamPair.OpenAsync();
+        var client = TunnelPipeClient.Over(app);
+        var status = client.StatusAsync();
+        var writeLock = new SemaphoreSlim(1, 1);
+        await PipeProtocol.WriteAsync(service, new JsonObject { ["event"] = "other" }, writeLock, CancellationToken.None);
+        await PipeProtocol.WriteAsync(service, new JsonObject { ["id"] = "c1", ["ok"] = true }, writeLock, CancellationToken.None);
+        Assert.Null(await status.WaitAsync(TimeSpan.FromSeconds(5)));
+        await client.DisposeAsync();
+    }
+
+    [Fact]
     public async Task UnknownCommandIsAnsweredAsUnknown()
     {
         var (service, app) = await StreamPair.OpenAsync();

@@ -64,6 +64,7 @@ public class CredentialsTests
         Assert.Equal(("vless", "ws", "tls"), (proxy["protocol"]!.GetValue<string>(), proxy["streamSettings"]!["network"]!.GetValue<string>(), proxy["streamSettings"]!["security"]!.GetValue<string>()));
         Assert.Equal("ab" + new string('c', 62), proxy["streamSettings"]!["tlsSettings"]!["pinnedPeerCertSha256"]!.GetValue<string>());
         Assert.Equal("home_1", HandshakeRecipes.Network(credentials));
+        Assert.Equal(3, HandshakeRecipes.Xray(Handshake("""{"metadata":[{"proxy_protocol":3,"transport_protocol":1,"port":80}]}""")).Proxy);
         Assert.Throws<CredentialsException>(() => HandshakeRecipes.Xray(Handshake("""{"metadata":[{"proxy_protocol":9,"transport_protocol":1,"port":1}]}""")));
         Assert.Throws<CredentialsException>(() => HandshakeRecipes.Xray(Handshake("{}", host: "-bad-")));
     }
@@ -77,6 +78,7 @@ public class CredentialsTests
         Assert.Equal(("pw", "h.example", false), (client["auth"]!.GetValue<string>(), client["tls"]!["sni"]!.GetValue<string>(), client["tls"]!["insecure"]!.GetValue<bool>()));
         Assert.Equal("ob", client["obfs"]!["salamander"]!["password"]!.GetValue<string>());
         Assert.Equal("127.0.0.1:20000", client["socks5"]!["listen"]!.GetValue<string>());
+        Assert.Equal("[2001:db8::6]:4443", HandshakeConfigs.Hysteria(node, IPAddress.Parse("2001:db8::6"), 20000)["server"]!.GetValue<string>());
         var front = HandshakeConfigs.HysteriaFront(10808, 20000);
         Assert.Equal(20000, front["outbounds"]![0]!["settings"]!["servers"]![0]!["port"]!.GetValue<int>());
         Assert.Throws<CredentialsException>(() => HandshakeRecipes.Hysteria(Handshake("""{"metadata":[{"port":4443,"tls_pin":"zz"}]}""")));
@@ -96,6 +98,9 @@ public class CredentialsTests
         Assert.StartsWith("set=1\nprivate_key=0102", set);
         Assert.Contains("endpoint=203.0.113.5:51820\n", set);
         Assert.EndsWith("allowed_ip=::/0\n\n", set);
+        var v6 = IPAddress.Parse("2001:db8::5");
+        Assert.Contains("Endpoint = [2001:db8::5]:51820\n", config.ToAwgQuick(v6));
+        Assert.Contains("endpoint=[2001:db8::5]:51820\n", config.ToUapiSet(v6));
         Assert.Throws<CredentialsException>(() => HandshakeRecipes.AmneziaWg(Handshake(data.Replace("\"s1\":15", "\"s4\":400"))));
 
         Assert.Equal(new Garsator.Core.Watchdog.WireGuardStats(10, 20, 1700000000),

@@ -37,13 +37,16 @@ public sealed class FetchRelay
     public const int DefaultTimeoutMs = 12000;
 
     private readonly Func<HttpMessageHandler> newHandler;
+    private readonly bool devBuild;
 
     /// <summary>
     /// A fresh handler per request with zero pooled lifetime means no connection outlives one relay
     /// call, so every request redoes DNS and the IPv4-first connect.
     /// </summary>
     public FetchRelay(Func<HttpMessageHandler>?
-        handlerFactory = null) => newHandler = handlerFactory ?? (() =>
+        handlerFactory = null, bool devBuild = false)
+    {
+        newHandler = handlerFactory ?? (() =>
         new SocketsHttpHandler
         {
             PooledConnectionLifetime = TimeSpan.Zero,
@@ -51,6 +54,8 @@ public sealed class FetchRelay
             AllowAutoRedirect = false,
             ConnectCallback = ConnectIPv4FirstAsync,
         });
+        this.devBuild = devBuild;
+    }
 
     /// <summary>
     /// Tries each resolved address in turn, IPv4 first, and returns the first socket that connects;
@@ -114,7 +119,7 @@ public sealed class FetchRelay
         {
             return Fail(id, "malformed request");
         }
-        if (!Hosts.IsFetchAllowed(uri.Host))
+        if (!Hosts.IsFetchAllowed(uri.Host, devBuild))
         {
             return Fail(id, "host not allowed");
         }

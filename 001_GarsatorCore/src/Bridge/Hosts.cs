@@ -58,8 +58,6 @@ public static class Hosts
         "backend.edge-account.example",
         "api.product.example",
         "app.product.example",
-        "localhost",
-        "127.0.0.1",
     };
 
     /// <summary>
@@ -71,8 +69,10 @@ public static class Hosts
     /// projects' per-deployment hostnames must pass. Whether a Pages deployment
     /// may sit in front of the paid path at all (308 to a hostname rendered from
     /// nothing trusted) is an architect decision, not a default to assume.</para>
+    ///
+    /// <para>Loopback hosts pass in dev builds only, as they do for navigation and sign-in.</para>
     /// </summary>
-    public static bool IsFetchAllowed(string host)
+    public static bool IsFetchAllowed(string host, bool devBuild)
     {
         if (string.IsNullOrEmpty(host))
         {
@@ -81,7 +81,8 @@ public static class Hosts
         host = host.ToLowerInvariant();
         // Only subdomains pass the suffix check; the bare "edge-account.example" is not in the
         // exact set and so is refused.
-        return FetchExact.Contains(host) || host.EndsWith(".edge-account.example", StringComparison.Ordinal);
+        return FetchExact.Contains(host) || host.EndsWith(".edge-account.example", StringComparison.Ordinal)
+            || (devBuild && IsLocal(host));
     }
 
     public static bool MaySignIn(string host, AppEnvironment env, bool devBuild)

@@ -34,7 +34,7 @@ public sealed record AmneziaWgConfig(string PrivateKey, string Address, string P
         lines.Append("PublicKey = ").Append(PeerPublicKey).Append('\n');
         // All IPv4 and IPv6 traffic is routed through the tunnel.
         lines.Append("AllowedIPs = ").Append("0.0.0.0/0, ::/0").Append('\n');
-        lines.Append("Endpoint = ").Append(endpoint).Append(':').Append(Port).Append('\n');
+        lines.Append("Endpoint = ").Append(new IPEndPoint(endpoint, Port)).Append('\n');
         lines.Append("PersistentKeepalive = ").Append(25).Append('\n');
         return lines.ToString();
     }
@@ -54,7 +54,7 @@ public sealed record AmneziaWgConfig(string PrivateKey, string Address, string P
         // ones rather than being added.
         set.Append("replace_peers=true\n");
         set.Append("public_key=").Append(Hex(PeerPublicKey)).Append('\n');
-        set.Append("endpoint=").Append(endpoint).Append(':').Append(Port).Append('\n');
+        set.Append("endpoint=").Append(new IPEndPoint(endpoint, Port)).Append('\n');
         set.Append("persistent_keepalive_interval=").Append(25).Append('\n');
         // Must come after public_key, since allowed_ip lines belong to the current peer.
         set.Append("replace_allowed_ips=true\n");

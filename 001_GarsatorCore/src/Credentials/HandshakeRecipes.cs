@@ -24,7 +24,7 @@ public static partial class HandshakeRecipes
         var (host, data, request) = Open(credentials, "Xray");
         var uuid = Uuid(request, "Xray");
         XrayHandshakeNode? chosen = null;
-        var chosenScore = -1;
+        var chosenScore = int.MinValue;
 
         foreach (var entry in Metadata(data))
         {

@@ -62,7 +62,7 @@ public sealed partial record ConnectRequest(
         if (!Uri.TryCreate(TunnelState.Str(failover, "apiBase"), UriKind.Absolute, out var api)) return false;
         return api.Scheme == Uri.UriSchemeHttps
             && api.AbsolutePath.EndsWith('/')
-            && Hosts.IsFetchAllowed(api.Host);
+            && Hosts.IsFetchAllowed(api.Host, devBuild: false);
     }
 
     /// <summary>A server id: a hostname or address, with port and index suffixes.</summary>

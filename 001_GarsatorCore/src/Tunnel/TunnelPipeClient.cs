@@ -111,12 +111,12 @@ public sealed class TunnelPipeClient : IAsyncDisposable
                         break;
                     default:
                     {
-                        string id = TunnelState.Str(message, "id");
-                        TaskCompletionSource<string?>? waiter;
+                        string? id = TunnelState.Str(message, "id");
+                        TaskCompletionSource<string?>? waiter = null;
                         bool found;
                         lock (waiting)
-                            found = waiting.Remove(id, out waiter);
-                        // A reply with an unknown or already-answered id is ignored.
+                            found = id is not null && waiting.Remove(id, out waiter);
+                        // A line without an id, or with an unknown or already-answered one, is ignored.
                         if (found && waiter is not null)
                             waiter.SetResult(message["ok"]?.GetValue<bool>() == true ? null : TunnelState.Str(message, "error"));
                         break;

@@ -29,7 +29,7 @@ public sealed class FailoverConfig
         // replacing its last segment.
         if (!baseUrl.EndsWith('/')) baseUrl += "/";
         if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var api) ||
-            api.Scheme != Uri.UriSchemeHttps || !Hosts.IsFetchAllowed(api.Host)) return null;
+            api.Scheme != Uri.UriSchemeHttps || !Hosts.IsFetchAllowed(api.Host, devBuild: false)) return null;
         var install = Str(o, "installId");
         var city = Str(o, "cityId");
         var protocol = Str(o, "protocol");

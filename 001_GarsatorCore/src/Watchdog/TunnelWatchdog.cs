@@ -82,13 +82,15 @@ public sealed class TunnelWatchdog
         run = new CancellationTokenSource();
         var cancel = run.Token;
         Publish();
-        // Self-check first, then each tick follows a full CheckInterval. Any error other than
-        // cancellation ends the loop after one log line.
+        // Self-check first, under the turn like ticks and restarts, then each tick follows a full
+        // CheckInterval. Any error other than cancellation ends the loop after one log line.
         _ = Task.Run(async () =>
         {
             try
             {
-                await RunSelfCheckAsync(cancel).ConfigureAwait(false);
+                await turn.WaitAsync(cancel).ConfigureAwait(false);
+                try { await RunSelfCheckAsync(cancel).ConfigureAwait(false); }
+                finally { turn.Release(); }
                 while (!cancel.IsCancellationRequested)
                 {
                     await env.Sleep(driver.CheckInterval, cancel).ConfigureAwait(false);
@@ -243,7 +245,7 @@ public sealed class TunnelWatchdog
     /// The start-up check. A probe that works proves the tunnel. A probe that fails while
     /// the API cannot be reached directly either is inconclusive and the device's network
     /// is checked. A probe that fails while the API is reachable marks the probe unusable,
-    /// keeps the state degraded and treats the node as dead.
+    /// keeps the state degraded and treats the node as dead. The caller holds the turn.
     /// </summary>
     public async Task RunSelfCheckAsync(CancellationToken cancel)
     {
@@ -272,9 +274,7 @@ public sealed class TunnelWatchdog
         // Degraded holds only while the driver does not trust the probe; see SyncDegraded.
         selfCheckFailed = true;
         SyncDegraded();
-        await turn.WaitAsync(cancel).ConfigureAwait(false);
-        try { await HandleDead("probe_unusable", cancel).ConfigureAwait(false); }
-        finally { turn.Release(); }
+        await HandleDead("probe_unusable", cancel).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -154,7 +154,7 @@ public static class HandshakeConfigs
         if (sni is not null) tls["sni"] = sni;
         var o = new JsonObject
         {
-            ["server"] = $"{node}:{h.Port}",
+            ["server"] = new IPEndPoint(node, h.Port).ToString(),
             ["auth"] = h.Auth,
             ["tls"] = tls,
             ["socks5"] = new JsonObject { ["listen"] = $"{HysteriaListen}:{socksPort}", ["disableUDP"] = false },
