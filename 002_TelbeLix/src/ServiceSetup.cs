@@ -54,7 +54,9 @@ internal static class ServiceSetup
             using var controller = new ServiceController(ServiceName);
             if (controller.Status != ServiceControllerStatus.Stopped)
             {
-                controller.Stop();
+                // A service still starting or stopping takes no stop request; the wait and the
+                // delete below follow all the same.
+                try { controller.Stop(); } catch (InvalidOperationException) { }
                 controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             }
         }

@@ -241,9 +241,14 @@ internal sealed partial class AmneziaWgDriver : ITunnelDriver
         }
         catch
         {
-            // Rolls back only the new route; the new address is added last in this block, so a
-            // throw leaves nothing else to undo.
+            // Rolls back the new route and the new address; when the add itself threw, the delete
+            // finds nothing and Try only logs that.
             if (!sameNode) { await NetConfig.DeleteHostRoute(address, realIf).ConfigureAwait(false); }
+            if (newIp != oldIp)
+            {
+                await Machine.Try(netsh, "interface", "ipv4", "delete", "address",
+                                  "name=" + TunnelName, "address=" + newIp).ConfigureAwait(false);
+            }
             throw;
         }
         if (error is not null)

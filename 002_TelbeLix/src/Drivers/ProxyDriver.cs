@@ -260,9 +260,9 @@ internal sealed partial class ProxyDriver : ITunnelDriver
         {
             await WriteConfigs(plan.XrayJson, plan.HysteriaJson, cancel).ConfigureAwait(false);
             hysteriaPort = plan.HysteriaPort;
-            // The DNS block changes only when the old or the new node uses port 53; with the same
-            // node the current rule already fits.
-            if (!sameNode && (nodeOn53 || plan.Port == 53))
+            // The DNS block changes only when the node let through it changes: another node where
+            // the old or the new one uses port 53, or the same node moving to or from port 53.
+            if ((!sameNode && (nodeOn53 || plan.Port == 53)) || nodeOn53 != (plan.Port == 53))
             {
                 // The returned rule name replaces the stored one so later changes act on the rule
                 // now in place.
