@@ -58,7 +58,7 @@ internal sealed class PipeServer(TunnelController tunnel) : BackgroundService
         // Interactive users can only read and write, not change the pipe's security.
         access.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
         return NamedPipeServerStreamAcl.Create(
-            "GarsatorTunnel", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeProtocol.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, access, HandleInheritability.None);
     }
 

@@ -292,7 +292,7 @@ sealed class WebBridge
             {
                 // The page may only open the system Startup apps list, not change anything there;
                 // a failure to launch it is only logged.
-                Process.Start(new ProcessStartInfo("ms-settings:startupapps") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(LoginItem.StartupApps) { UseShellExecute = true });
             }
             catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException)
             {
@@ -308,12 +308,12 @@ sealed class WebBridge
                 try
                 {
                     // Writes go to the current user only, so no elevation is needed.
-                    using (var run = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                    using (var run = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(LoginItem.RunKey))
                     {
-                        using (var approved = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", writable: true))
-                            approved?.DeleteValue("GARSATOR", false); // a disabled mark must not hide our own entry
-                        if (wanted.Value) run?.SetValue("GARSATOR", LoginItem.Command(Environment.ProcessPath));
-                        else run?.DeleteValue("GARSATOR", false);
+                        using (var approved = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(LoginItem.ApprovedKey, writable: true))
+                            approved?.DeleteValue(LoginItem.Name, false); // a disabled mark must not hide our own entry
+                        if (wanted.Value) run?.SetValue(LoginItem.Name, LoginItem.Command(Environment.ProcessPath));
+                        else run?.DeleteValue(LoginItem.Name, false);
                     }
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException)
@@ -335,8 +335,8 @@ sealed class WebBridge
         try
         {
             on = LoginItem.IsOn(
-                Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run", "GARSATOR", null),
-                Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "GARSATOR", null),
+                Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\" + LoginItem.RunKey, LoginItem.Name, null),
+                Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\" + LoginItem.ApprovedKey, LoginItem.Name, null),
                 Environment.ProcessPath);
         }
         catch (Exception e) when (e is IOException or System.Security.SecurityException)

@@ -33,9 +33,9 @@ public sealed record AmneziaWgConfig(string PrivateKey, string Address, string P
         lines.Append("[Peer]\n");
         lines.Append("PublicKey = ").Append(PeerPublicKey).Append('\n');
         // All IPv4 and IPv6 traffic is routed through the tunnel.
-        lines.Append("AllowedIPs = ").Append("0.0.0.0/0, ::/0").Append('\n');
+        lines.Append("AllowedIPs = ").Append(VpnCredentials.AllowedIPs).Append('\n');
         lines.Append("Endpoint = ").Append(new IPEndPoint(endpoint, Port)).Append('\n');
-        lines.Append("PersistentKeepalive = ").Append(25).Append('\n');
+        lines.Append("PersistentKeepalive = ").Append(VpnCredentials.PersistentKeepAlive).Append('\n');
         return lines.ToString();
     }
 
@@ -55,11 +55,11 @@ public sealed record AmneziaWgConfig(string PrivateKey, string Address, string P
         set.Append("replace_peers=true\n");
         set.Append("public_key=").Append(Hex(PeerPublicKey)).Append('\n');
         set.Append("endpoint=").Append(new IPEndPoint(endpoint, Port)).Append('\n');
-        set.Append("persistent_keepalive_interval=").Append(25).Append('\n');
+        set.Append("persistent_keepalive_interval=").Append(VpnCredentials.PersistentKeepAlive).Append('\n');
         // Must come after public_key, since allowed_ip lines belong to the current peer.
         set.Append("replace_allowed_ips=true\n");
         // Each prefix on its own line.
-        foreach (var prefix in "0.0.0.0/0, ::/0".Split(',', StringSplitOptions.TrimEntries))
+        foreach (var prefix in VpnCredentials.AllowedIPs.Split(',', StringSplitOptions.TrimEntries))
         {
             set.Append("allowed_ip=").Append(prefix).Append('\n');
         }

@@ -87,7 +87,7 @@ public static class LocalNetwork
         var rules = (IPNetwork[])
             [IPNetwork.Parse("::/127"), // unspecified and loopback
              .. allowDevices ? Exempt.Where(e => e.BaseAddress.AddressFamily == AddressFamily.InterNetworkV6) : []];
-        return string.Join((char)44, Gaps(rules, 16));
+        return string.Join(',', Gaps(rules, 16));
     }
 
     /// <summary>Every range of the address space (4 or 16 bytes) that none of the given networks covers.</summary>

@@ -47,7 +47,7 @@ public static class PipeProtocol
             line.Write(buffer, 0, n);
             // The check fires only while no newline is buffered. A long buffer that still holds a
             // complete line is let through, so that line can be taken first.
-            if (line.Length > MaxLine && Array.IndexOf(line.GetBuffer(), (byte)10, 0, (int)line.Length) < 0)
+            if (line.Length > MaxLine && Array.IndexOf(line.GetBuffer(), (byte)'\n', 0, (int)line.Length) < 0)
                 throw new InvalidDataException("pipe: line too long");
         }
     }
@@ -56,7 +56,7 @@ public static class PipeProtocol
     private static string? TakeLine(MemoryStream line)
     {
         var buf = line.GetBuffer();
-        var nl = Array.IndexOf(buf, (byte)10, 0, (int)line.Length);
+        var nl = Array.IndexOf(buf, (byte)'\n', 0, (int)line.Length);
         if (nl < 0) return null;
         var text = System.Text.Encoding.UTF8.GetString(buf, 0, nl);
         var rest = (int)line.Length - nl - 1;

@@ -43,7 +43,7 @@ public sealed class TunnelPipeClient : IAsyncDisposable
     /// the timeout — the caller takes that as "no service".</summary>
     public static async Task<TunnelPipeClient?> ConnectAsync(TimeSpan timeout, CancellationToken cancel = default)
     {
-        var pipe = new NamedPipeClientStream(".", "GarsatorTunnel", PipeDirection.InOut, PipeOptions.Asynchronous);
+        var pipe = new NamedPipeClientStream(".", PipeProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         try
         {
             // Milliseconds are cast to int; a timeout of 0 tries once without waiting.

@@ -48,9 +48,8 @@ public sealed class ProbeHealth
     public HealthVerdict Record(ProbeResult result)
     {
         // The streak is always updated first, so a Move counts as a success and sets Trusted. Any
-        // non-default result counts as a success, so only the zero value of ProbeResult is a
-        // failure.
-        var verdict = Record(result != default(ProbeResult));
+        // result but Failed counts as a success.
+        var verdict = Record(result != ProbeResult.Failed);
         // Move overrides the streak verdict with a dead-lease claim even though the streak has
         // just been cleared.
         return result == ProbeResult.Move ? HealthVerdict.Dead(HealthVerdict.LeaseEnd) : verdict;

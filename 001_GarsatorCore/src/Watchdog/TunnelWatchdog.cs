@@ -274,7 +274,7 @@ public sealed class TunnelWatchdog
         // Degraded holds only while the driver does not trust the probe; see SyncDegraded.
         selfCheckFailed = true;
         SyncDegraded();
-        await HandleDead("probe_unusable", cancel).ConfigureAwait(false);
+        await HandleDead(ProbeHealth.UnusableReason, cancel).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -373,7 +373,7 @@ public sealed class TunnelWatchdog
         // A dead node and a dead network take the same watchdog path to detect; from the
         // device's own connection the API tells them apart. Failing over while the device
         // itself is offline would exclude nodes that are fine.
-        if (reason != "lease_end" && !await backend.InternetReachableAsync(cancel).ConfigureAwait(false))
+        if (reason != HealthVerdict.LeaseEnd && !await backend.InternetReachableAsync(cancel).ConfigureAwait(false))
         {
             Report.NetworkBlamed();
             env.Log("watchdog: node looks dead (" + reason + ") but the API is unreachable directly; blaming the network, not the node");

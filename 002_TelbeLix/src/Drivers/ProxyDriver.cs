@@ -35,7 +35,7 @@ internal sealed partial class ProxyDriver : ITunnelDriver
     public ProxyDriver(VpnProtocol kind)
     {
         this.kind = kind;
-        dnsRule = "GARSATOR_BLOCK_DNS";
+        dnsRule = NetConfig.BlockDnsRule;
         guard = new LocalNetGuard();
     }
 

@@ -54,7 +54,7 @@ internal static class NetConfig
     public static NetPath? PhysicalPath()
     {
         // The tunnel's own adapters, under each name they go by
-        var bridged = new[] { "GARSATOR", "GARSATOR-WG", "GARSATOR-AWG" }.Select(AdapterIndex).OfType<int>().ToHashSet();
+        var bridged = new[] { HevTunnel.AdapterName, WireGuardDriver.TunnelName, AmneziaWgDriver.TunnelName }.Select(AdapterIndex).OfType<int>().ToHashSet();
         MIB_IPFORWARDROW? other = null;
         foreach (var row in ForwardTable()) // the default route with the lowest metric outside the tunnel
         {
