@@ -157,7 +157,7 @@ internal static class UserSession
     /// Starts `exe` with `args` under the interactive console user's token and environment, on
     /// that user's desktop. Returns false when no one is at the console, or (saying why in the
     /// log) when the token could not be had or the process could not be started.
-    public static bool StartForConsoleUser(string exe, string args = null)
+    public static bool StartForConsoleUser(string exe, string? args = null)
     {
         var session = WTSGetActiveConsoleSessionId();
         // 0xFFFFFFFF is the value meaning no session is attached to the console, so nobody is

@@ -63,7 +63,7 @@ internal sealed class Updater(Uri feed)
         try { File.Delete(installer); } catch (IOException) { }
         if (code != 0) return $"update: the installer failed ({code}) {output}";
         Machine.Log($"[update] installed; the shell starts again{(reconnect is null ? "" : " to reconnect " + reconnect)}");
-        UserSession.StartForConsoleUser(Path.Combine(Machine.InstallFolder, "GARSATOR.exe"), reconnect is null ? null! : "--reconnect " + reconnect);
+        UserSession.StartForConsoleUser(Path.Combine(Machine.InstallFolder, "GARSATOR.exe"), reconnect is null ? null : "--reconnect " + reconnect);
         return null;
     }
 }

@@ -12,7 +12,7 @@ public readonly record struct NetRoute(IPNetwork Prefix, int IfIndex, IPAddress 
         // length. Route type 3 is taken as on-link, with no gateway.
         try
         {
-            var network = new IPNetwork(new IPAddress(dest), (int)System.Numerics.BitOperations.PopCount(mask));
+            var network = new IPNetwork(new IPAddress(dest), System.Numerics.BitOperations.PopCount(mask));
             // The runtime clears host bits rather than refusing them: a destination with any set forms no network.
             if (!network.BaseAddress.Equals(new IPAddress(dest))) return null;
             return new NetRoute(network, (int)ifIndex, type == 3 ? IPAddress.Any : new IPAddress(nextHop));

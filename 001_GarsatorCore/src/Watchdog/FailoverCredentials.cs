@@ -36,8 +36,7 @@ public sealed class FailoverCredentials
     {
         // Anything other than a JSON object, including a null root, an array or a scalar, yields
         // null rather than throwing.
-        var obj = root as JsonObject;
-        if (obj is not { } container)
+        if (root is not JsonObject container)
             return null;
         if (container["credentials"] is not JsonObject credentials)
             return null;

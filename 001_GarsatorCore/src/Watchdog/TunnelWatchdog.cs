@@ -260,10 +260,9 @@ public sealed class TunnelWatchdog
             env.Log("watchdog: self-check ok, the end-to-end probe works");
             return;
         }
-        bool reachable;
         // A cancelled check is read as unreachable, but BlameDeviceNetwork then returns without
         // blaming anything.
-        reachable = !cancel.IsCancellationRequested && await backend.InternetReachableAsync(cancel).ConfigureAwait(false);
+        var reachable = !cancel.IsCancellationRequested && await backend.InternetReachableAsync(cancel).ConfigureAwait(false);
         if (!reachable)
         {
             env.Log("watchdog: self-check inconclusive (probe failed, API unreachable directly too)");

@@ -122,8 +122,8 @@ internal sealed partial class AmneziaWgDriver : ITunnelDriver
             // the driver asked for is never reported as a death.
             if (stopping || Status() == ServiceControllerStatus.Running) { return; }
             watch?.Dispose();
-            Machine.Log($"[amneziawg] tunnel service stopped by itself");
-            Died?.Invoke($"amneziawg: tunnel stopped");
+            Machine.Log("[amneziawg] tunnel service stopped by itself");
+            Died?.Invoke("amneziawg: tunnel stopped");
         }, null, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2));
 
         current = config;

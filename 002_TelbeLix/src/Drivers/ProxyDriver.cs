@@ -79,8 +79,7 @@ internal sealed partial class ProxyDriver : ITunnelDriver
     /// or private is refused like any other answer.</summary>
     private async Task<IPAddress> Resolve(string host, CancellationToken cancel)
     {
-        IPAddress? ip = null;
-        if (!IPAddress.TryParse(host, out ip))
+        if (!IPAddress.TryParse(host, out var ip))
         {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancel);
             cts.CancelAfter(TimeSpan.FromSeconds(3));
@@ -158,7 +157,7 @@ internal sealed partial class ProxyDriver : ITunnelDriver
             await guard.ApplyAsync(tunIf, node, localNetwork, present: true).ConfigureAwait(false);
             Machine.Log($"[{Tag}] up in {upTimer.ElapsedMilliseconds} ms: node {node}:{nodePort} via if {realIf}, adapter if {tunIf}");
         }
-        catch (Exception e)
+        catch
         {
             // Waits for the host route, the leak blocks and the route set that were already
             // started, so none is left running when the failure is rethrown; route and I/O

@@ -46,7 +46,7 @@ internal sealed class XrayDriver : ITunnelDriver
         await File.WriteAllTextAsync(ActiveFile, new JsonObject { ["node"] = node.ToString(), ["if"] = realIf }.ToJsonString(), cancel).ConfigureAwait(false);
         await File.WriteAllTextAsync(ConfigFile, XrayConfigBuilder.Build(v2ray, ProxyDriver.SocksPort).ToJsonString(), cancel).ConfigureAwait(false);
         await NetConfig.AddHostRoute(node, gateway, realIf).ConfigureAwait(false);
-        await NetConfig.BlockLeaks(v2ray.Port == 53 ? node : null!, localNetwork).ConfigureAwait(false);
+        await NetConfig.BlockLeaks(v2ray.Port == 53 ? node : null, localNetwork).ConfigureAwait(false);
         job = new ProcessJob();
         var started = Engine.Launch(job, "xray.exe", "xray", Folder, OnEngineExited, "run", "-c", ConfigFile);
         xray = started;

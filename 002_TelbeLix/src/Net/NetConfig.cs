@@ -339,7 +339,7 @@ internal static class NetConfig
     }
 
     /// The firewall rules: block IPv6 and DNS except to the node.
-    public static Task BlockLeaks(IPAddress nodeOn53, bool allowDevices) => Task.WhenAll(
+    public static Task BlockLeaks(IPAddress? nodeOn53, bool allowDevices) => Task.WhenAll(
         Must(Netsh, ["advfirewall", "firewall", "add", "rule", $"name={BlockIpv6Rule}", "dir=out", "action=block", "protocol=any", $"remoteip={LocalNetwork.Ipv6Blocked(allowDevices)}", "enable=yes"]),
         BlockDns(BlockDnsRule, nodeOn53));
 
@@ -348,7 +348,7 @@ internal static class NetConfig
     {
         // Without a node, nothing is exempt from the port-53 block.
         var ranges = LocalNetwork.DnsBlocked(nodeOn53 is null ? [] : [nodeOn53]);
-        return Task.WhenAll("UDP,TCP".Split(',').SelectMany(proto => new[]
+        return Task.WhenAll(new[] { "UDP", "TCP" }.SelectMany(proto => new[]
         {
             Must(Netsh, ["advfirewall", "firewall", "add", "rule", $"name={name}", "dir=out", "action=block", $"protocol={proto}", "remoteport=53", $"remoteip={ranges}", "enable=yes"]),
             nodeOn53 is null ? Task.CompletedTask : Must(Netsh, ["advfirewall", "firewall", "add", "rule", $"name={name}", "dir=out", "action=block", $"protocol={proto}", "remoteport=53", $"remoteip={nodeOn53}", "service=dnscache", "enable=yes"]),
@@ -356,7 +356,7 @@ internal static class NetConfig
     }
 
     /// New rule under the other owned name, same content, then the old one gone: the block is never off; it returns the name now in use.
-    public static async Task<string> ReblockDns(string current, IPAddress nodeOn53)
+    public static async Task<string> ReblockDns(string current, IPAddress? nodeOn53)
     {
         // The two names alternate, so the new rule never shares a name with the one still in
         // force.

@@ -42,7 +42,7 @@ internal sealed class AmneziaWgWatchdogDriver(
     const int VerifyProbes = 2;
 
     private readonly object gate = new();
-    private readonly WireGuardHealth health = new((WireGuardHealth.Config)null);
+    private readonly WireGuardHealth health = new(null);
     /// <summary>
     /// First sample and probe are one full interval out, not immediate, when the driver is created.
     /// </summary>
@@ -108,8 +108,6 @@ internal sealed class AmneziaWgWatchdogDriver(
     public async Task<HealthVerdict> CheckAsync(string node, CancellationToken cancel)
     {
         var verdict = HealthVerdict.Unknown;
-        double now;
-
         bool due;
         lock (gate)
             due = Now() >= nextProbeAt - 0.5;
@@ -122,7 +120,7 @@ internal sealed class AmneziaWgWatchdogDriver(
                 return verdict;
         }
 
-        now = Now();
+        var now = Now();
         lock (gate)
         {
             if (now < nextSampleAt - 0.5)
