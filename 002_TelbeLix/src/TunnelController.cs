@@ -217,11 +217,11 @@ internal sealed class TunnelController : IHostedService, ITunnelControl
         if (live is not { } driver) return;
         try { await driver.NetworkChangedAsync().ConfigureAwait(false); }
         catch (Exception e) when (e is TunnelException or IOException) { Machine.Log($"[tunnel] route change: {e.Message}"); }
-        var now = NetConfig.PhysicalPath();
-        if (now == path) return;
-        path = now;
+        var current = NetConfig.PhysicalPath();
+        if (current == path) return;
+        path = current;
         if (watchdog is not { } dog) return;
-        dog.Report.Net(NetConfig.Kind(now));
+        dog.Report.Net(NetConfig.Kind(current));
         await dog.NetworkChangedAsync().ConfigureAwait(false);
     }
 

@@ -110,7 +110,7 @@ sealed class WebBridge
         switch (BridgeMessage.Parse(json))
         {
             case BridgeMessage.Log log: Shell.Log($"[web] {log.Text}"); break;
-            case BridgeMessage.Native nat: Handle(nat.Name, nat.Payload, from); break;
+            case BridgeMessage.Native native: Handle(native.Name, native.Payload, from); break;
             case BridgeMessage.Theme theme: ThemeChanged?.Invoke(theme); break;
             case BridgeMessage.Malformed bad: Shell.Log($"[bridge] malformed message: {bad.Reason}"); break;
         }
@@ -139,8 +139,8 @@ sealed class WebBridge
             case "openURL":
                 // Accepts either an object with a "url" string or a bare string payload; any other
                 // shape gives null and is refused below.
-                var urlText = (payload as JsonObject)?["url"] is JsonValue urlValue && urlValue.TryGetValue<string>(out var ourl) ? ourl
-                    : payload is JsonValue textValue && textValue.TryGetValue<string>(out var ot) ? ot : null;
+                var urlText = (payload as JsonObject)?["url"] is JsonValue urlValue && urlValue.TryGetValue<string>(out var url) ? url
+                    : payload is JsonValue textValue && textValue.TryGetValue<string>(out var text) ? text : null;
                 // Only http and https leave the app, so the page cannot launch a file, custom
                 // protocol or other local handler.
                 if (Uri.TryCreate(urlText, UriKind.Absolute, out var target) &&

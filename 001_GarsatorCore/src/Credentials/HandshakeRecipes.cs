@@ -70,7 +70,7 @@ public static partial class HandshakeRecipes
     /// </summary>
     private static bool IsUsable(XrayReality r)
     {
-        bool key, shortId;
+        bool key, usable;
         if (r.PublicKey is { Length: 43 } k
             && k.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_')
             && TryFromBase64String(k.Replace('-', '+').Replace('_', '/') + "=", new byte[33], out var read))
@@ -84,15 +84,14 @@ public static partial class HandshakeRecipes
         // An empty short id passes, since zero is even and at most sixteen.
         if (key && r.ShortId.Length <= 16 && r.ShortId.Length % 2 == 0 && r.ShortId.All(char.IsAsciiHexDigit))
         {
-            // Despite its name, shortId ends up holding the whole result: key, short id and server
-            // name all have to pass.
-            shortId = r.ServerName.Length == 0 || HostName().IsMatch(r.ServerName);
+            // Key, short id and server name all have to pass.
+            usable = r.ServerName.Length == 0 || HostName().IsMatch(r.ServerName);
         }
         else
         {
-            shortId = false;
+            usable = false;
         }
-        return shortId;
+        return usable;
     }
 
     /// <summary>The node's Hysteria 2 listener, the credentials and the one name the certificate offers.</summary>
@@ -136,7 +135,7 @@ public static partial class HandshakeRecipes
         {
             throw new CredentialsException("credentials: AmneziaWG port is missing or not a port");
         }
-        var peer = Text(entry, "public_key") is { } public_ ? Key(public_) : null;
+        var peer = Text(entry, "public_key") is { } publicKey ? Key(publicKey) : null;
         if (peer is null)
         {
             throw new CredentialsException("credentials: the AmneziaWG peer key is not a WireGuard key");

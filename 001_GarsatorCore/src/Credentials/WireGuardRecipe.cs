@@ -112,13 +112,13 @@ public static class WireGuardRecipe
 
         var port = VpnCredentials.Port(payload, 24);
         // Bytes 26 to 57 hold the peer's 32-byte public key.
-        var configEnd = payload[26..];
+        var peerKey = payload[26..];
         return new WireGuardConfig(
             PrivateKey: Convert.ToBase64String(key, 0, 32),
             Address: $"{VpnCredentials.Ipv4(payload, 0)}/32",
             ListenPort: port,
             Dns: VpnCredentials.DnsServers,
-            PeerPublicKey: Convert.ToBase64String(configEnd),
+            PeerPublicKey: Convert.ToBase64String(peerKey),
             Endpoint: $"{VpnCredentials.Ipv4(payload, 20)}:{port}",
             AllowedIPs: VpnCredentials.AllowedIPs,
             PersistentKeepAlive: VpnCredentials.PersistentKeepAlive);

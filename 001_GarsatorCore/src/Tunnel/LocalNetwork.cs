@@ -69,14 +69,14 @@ public static class LocalNetwork
     {
         // The tunnel's DNS servers come first, then the caller's addresses. Both families are
         // mixed here and split by family below.
-        var open4 = VpnCredentials.DnsServers.Select(IPAddress.Parse).Concat(open).ToList();
+        var openAddresses = VpnCredentials.DnsServers.Select(IPAddress.Parse).Concat(open).ToList();
         var bad4 = (IPNetwork[])
             [.. new IPNetwork[] { IPNetwork.Parse("0.0.0.0/8"), IPNetwork.Parse("127.0.0.0/8") },
-             .. open4.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => new IPNetwork(a, 32))];
+             .. openAddresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => new IPNetwork(a, 32))];
         // ::/127 covers both :: and ::1.
         var bad6 = (IPNetwork[])
             [IPNetwork.Parse("::/127"), // unspecified and loopback
-             .. open4.Where(a => a.AddressFamily == AddressFamily.InterNetworkV6).Select(a => new IPNetwork(a, 128))];
+             .. openAddresses.Where(a => a.AddressFamily == AddressFamily.InterNetworkV6).Select(a => new IPNetwork(a, 128))];
         return string.Join(',', Gaps(bad4, 4).Concat(Gaps(bad6, 16)));
     }
 

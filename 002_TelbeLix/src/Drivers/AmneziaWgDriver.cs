@@ -174,15 +174,15 @@ internal sealed partial class AmneziaWgDriver : ITunnelDriver
     {
         // Only acts while a tunnel is up and not being stopped.
         if (stopping || node is null || gateway is null) { return; }
-        var now = NetConfig.PhysicalPath();
-        if (now is null) { return; }
+        var best = NetConfig.PhysicalPath();
+        if (best is null) { return; }
         // The real path moved: drop the old route and remember the new one.
-        if (now.IfIndex != realIf || !now.Gateway.Equals(gateway))
+        if (best.IfIndex != realIf || !best.Gateway.Equals(gateway))
         {
             // The old route is removed under the old interface index, before realIf is
             // overwritten.
             await NetConfig.DeleteHostRoute(node, realIf).ConfigureAwait(false);
-            (gateway, realIf) = (now.Gateway, now.IfIndex);
+            (gateway, realIf) = (best.Gateway, best.IfIndex);
             // The crash record must name the interface the route now sits on.
             await WriteActive(CancellationToken.None).ConfigureAwait(false);
         }

@@ -59,19 +59,19 @@ internal sealed partial class ProxyDriver : ITunnelDriver
         var indented = new JsonSerializerOptions { WriteIndented = true };
         if (Hysteria)
         {
-            var node = HandshakeRecipes.Hysteria(credentials);
-            var ip = await Resolve(node.Host, cancel).ConfigureAwait(false);
+            var hysteriaNode = HandshakeRecipes.Hysteria(credentials);
+            var ip = await Resolve(hysteriaNode.Host, cancel).ConfigureAwait(false);
             // A free loopback port for the hysteria client, which the xray front forwards its
             // SOCKS traffic to.
-            var improved = HandshakeConfigs.FreeLoopbackPort();
-            return (ip, node.Port,
-                HandshakeConfigs.HysteriaFront(SocksPort, improved).ToJsonString(indented),
-                HandshakeConfigs.Hysteria(node, ip, improved).ToJsonString(indented),
-                improved);
+            var loopbackPort = HandshakeConfigs.FreeLoopbackPort();
+            return (ip, hysteriaNode.Port,
+                HandshakeConfigs.HysteriaFront(SocksPort, loopbackPort).ToJsonString(indented),
+                HandshakeConfigs.Hysteria(hysteriaNode, ip, loopbackPort).ToJsonString(indented),
+                loopbackPort);
         }
-        var xray = HandshakeRecipes.Xray(credentials);
-        var address = await Resolve(xray.Host, cancel).ConfigureAwait(false);
-        return (address, xray.Port, HandshakeConfigs.Xray(xray, address, SocksPort).ToJsonString(indented), null, 0);
+        var xrayNode = HandshakeRecipes.Xray(credentials);
+        var address = await Resolve(xrayNode.Host, cancel).ConfigureAwait(false);
+        return (address, xrayNode.Port, HandshakeConfigs.Xray(xrayNode, address, SocksPort).ToJsonString(indented), null, 0);
     }
 
     /// <summary>This machine's resolver with a three-second deadline; a host that does not
@@ -136,7 +136,7 @@ internal sealed partial class ProxyDriver : ITunnelDriver
         // Started before the engines launch so the adapter comes up in parallel with them; it is
         // awaited only after both engines listen.
         var tunnel = HevTunnel.Shared.EnsureUpAsync(SocksPort, cancel);
-        var ipv4 = Task.CompletedTask;
+        var routing = Task.CompletedTask;
         try
         {
             job = new ProcessJob();
@@ -148,10 +148,10 @@ internal sealed partial class ProxyDriver : ITunnelDriver
                 NetConfig.UseTunnelDns(tunIf, VpnCredentials.DnsServers),
                 leakBlocks,
             ];
-            // Kept in a field-scoped variable so the catch can drain the three routing steps too;
-            // before this line it is a completed task, so draining it is harmless.
-            ipv4 = Task.WhenAll(routed);
-            await ipv4.ConfigureAwait(false);
+            // Declared before the try so the catch can drain the three routing steps too; before
+            // this line it is a completed task, so draining it is harmless.
+            routing = Task.WhenAll(routed);
+            await routing.ConfigureAwait(false);
             // Applied last, once the adapter index is known and all traffic already goes through
             // it.
             await guard.ApplyAsync(tunIf, node, localNetwork, present: true).ConfigureAwait(false);
@@ -162,7 +162,7 @@ internal sealed partial class ProxyDriver : ITunnelDriver
             // Waits for the host route, the leak blocks and the route set that were already
             // started, so none is left running when the failure is rethrown; route and I/O
             // failures here are dropped so the original exception is the one that surfaces.
-            try { await Task.WhenAll(nodeRoute, leakBlocks, ipv4).ConfigureAwait(false); }
+            try { await Task.WhenAll(nodeRoute, leakBlocks, routing).ConfigureAwait(false); }
             catch (Exception drained) when (drained is TunnelRouteException or IOException) { }
             throw;
         }

@@ -54,18 +54,18 @@ internal static class NetConfig
     public static NetPath? PhysicalPath()
     {
         // The tunnel's own adapters, under each name they go by
-        var bridged = new[] { HevTunnel.AdapterName, WireGuardDriver.TunnelName, AmneziaWgDriver.TunnelName }.Select(AdapterIndex).OfType<int>().ToHashSet();
-        MIB_IPFORWARDROW? other = null;
+        var tunnelAdapters = new[] { HevTunnel.AdapterName, WireGuardDriver.TunnelName, AmneziaWgDriver.TunnelName }.Select(AdapterIndex).OfType<int>().ToHashSet();
+        MIB_IPFORWARDROW? best = null;
         foreach (var row in ForwardTable()) // the default route with the lowest metric outside the tunnel
         {
-            if (row.dwForwardDest == 0 && row.dwForwardMask == 0 && !bridged.Contains((int)row.dwForwardIfIndex) && (other is null || row.dwForwardMetric1 < other.Value.dwForwardMetric1))
+            if (row.dwForwardDest == 0 && row.dwForwardMask == 0 && !tunnelAdapters.Contains((int)row.dwForwardIfIndex) && (best is null || row.dwForwardMetric1 < best.Value.dwForwardMetric1))
             {
-                other = row;
+                best = row;
             }
         }
 
         // With no default route outside the tunnel there is no physical path at all.
-        if (other is not { } path)
+        if (best is not { } path)
         {
             return null;
         }
