@@ -8,7 +8,7 @@ using Garsator.Core.Updates;
 
 namespace Garsator.App;
 
-/// <summary>Translates page messages to native calls and evaluates results back into the page (§12.1).</summary>
+/// <summary>Translates page messages to native calls and evaluates results back into the page.</summary>
 sealed class WebBridge
 {
     /// <summary>
@@ -36,7 +36,7 @@ sealed class WebBridge
     public Action<Uri>? OpenExternal { get; set; }
     public Action<BridgeMessage.Theme>? ThemeChanged { get; set; }
     public NativeAuth? Auth { get; set; }
-    /// <summary>The page asked for a new command. The string is the §7 action; the page reports back through OnUpdateState.</summary>
+    /// <summary>The page asked for a new command. The string is the page's action; the page reports back through OnUpdateState.</summary>
     public Action<string>? UpdateAsked { get; set; }
     /// <summary>Whether the page draws the update UI: set once it has asked for the update status.</summary>
     public bool PageDrawsUpdates { get; private set; }

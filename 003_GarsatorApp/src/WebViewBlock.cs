@@ -3,7 +3,7 @@ using Garsator.Core;
 
 namespace Garsator.App;
 
-/// <summary>A Software Restriction Policy or AppLocker rule that blocks WebView2, which shows only as a blank window (§14.2.4).</summary>
+/// <summary>A Software Restriction Policy or AppLocker rule that blocks WebView2, which shows only as a blank window.</summary>
 static class WebViewBlock
 {
     const string Exe = "msedgewebview2.exe";
