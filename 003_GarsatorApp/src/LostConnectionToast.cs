@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Garsator.Core.Tunnel;
-using UwpAdaptiveTextBuilder = Microsoft.Toolkit.Uwp.Notifications.ToastContentBuilder;
 
 namespace Garsator.App;
 
@@ -54,13 +53,13 @@ internal static class LostConnectionToast
             switch (notice)
             {
                 case DropNotice.Stuck:
-                    new UwpAdaptiveTextBuilder()
+                    new ToastContentBuilder()
                         .AddText(Title).AddText(StuckBody).Show(t => { t.Tag = Tag; t.Group = Group; });
                     Shell.Log($"[notify] {Title} ({notice.ToString().ToLowerInvariant()})");
                     break;
 
                 case DropNotice.Dropped:
-                    new UwpAdaptiveTextBuilder()
+                    new ToastContentBuilder()
                         .AddText(Title).AddText(DroppedBody).Show(t => { t.Tag = Tag; t.Group = Group; });
                     Shell.Log($"[notify] {Title} ({notice.ToString().ToLowerInvariant()})");
                     break;
