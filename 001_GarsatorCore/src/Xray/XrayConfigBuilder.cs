@@ -128,7 +128,7 @@ public static class XrayConfigBuilder
             case XNetwork.Quic:
                 settings["quicSettings"] = new JsonObject
                 {
-                    ["XSecurity"] = "none",
+                    ["security"] = "none",
                     ["header"] = new JsonObject { ["type"] = "none" },
                     ["key"] = ""
                 };
