@@ -97,7 +97,7 @@ public static class UpdateFeed {
       // A missing signature is allowed here; SignedBy returns false for it.
       sig = signature is null ? null : Convert.FromBase64String(signature);
     } catch (FormatException) { return null; }
-    if (digest.Length != 64) return null; // SHA-512 is exactly 64 raw bytes
+    if (digest.Length != SHA512.HashSizeInBytes) return null; // SHA-512 is exactly 64 raw bytes
 
     // Inclusive range of 1 MiB to 400 MiB; a missing or non-numeric size fails TryParse.
     if (!long.TryParse(size, out var length) || length < MinInstallerBytes || length > MaxInstallerBytes) return null;
